@@ -1,10 +1,8 @@
-using Il2CppInterop.Runtime.Injection;
 using Il2CppScheduleOne;
 using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.Map;
 using Il2CppScheduleOne.NPCs;
 using Il2CppScheduleOne.UI.Phone.Map;
-using Il2CppScheduleOne.Vehicles;
 using MelonLoader;
 using UnityEngine;
 using UnityEngine.UI;
@@ -129,6 +127,12 @@ internal partial class MapCalibration
             c.Info += " (WARNING: the map picture is turned; markers may be off)";
 
         return c;
+    }
+
+    // The point `local` in the local space of `from`, carried through the world into the local space of `to`.
+    private static Vector3 Between(RectTransform from, RectTransform to, Vector3 local)
+    {
+        return to.InverseTransformPoint(from.TransformPoint(local));
     }
 
     private static bool Ok(Vector2 v)
