@@ -132,8 +132,9 @@ namespace LanneVik
         internal void Destroy()
         {
             try { if (_root != null) UnityEngine.Object.Destroy(_root); } catch { }
-            // _built is cleared so the next Tick builds the map again, unless it has been stopped.
-            _root = null; _built = false; _pins.Clear();
+            // _built and _cal are cleared so the next Tick builds the map again and lines up the new
+            // picture, unless it has been stopped.
+            _root = null; _built = false; _cal = null; _pins.Clear();
         }
 
         // ------------------------------------------------------------------ setup
