@@ -101,7 +101,7 @@ namespace Il2CppScheduleOne.PlayerScripts
 
 namespace Il2CppScheduleOne.Quests
 {
-    public enum EQuestState { Inactive, Active, Completed }
+    public enum EQuestState { Inactive, Active }
 
     public class Quest
     {

@@ -149,7 +149,7 @@ namespace UnityEngine
         public virtual Vector3 localPosition { get => _localPosition; set => _localPosition = value; }
         public Vector3 localScale { get; set; } = new Vector3(1f, 1f, 1f);
         public Vector3 localEulerAngles { get; set; }
-        public Quaternion localRotation { get => new Quaternion { euler = localEulerAngles }; set => localEulerAngles = value.euler; }
+        public Quaternion localRotation { set => localEulerAngles = value.euler; }
         public int childCount => children.Count;
 
         public Vector3 eulerAngles
@@ -243,7 +243,7 @@ namespace UnityEngine
         private static Vector2 Mul(Vector2 a, Vector2 b) => new Vector2(a.x * b.x, a.y * b.y);
     }
 
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+    public enum RenderMode { ScreenSpaceOverlay }
 
     public class Canvas : Behaviour
     {
@@ -390,7 +390,7 @@ namespace UnityEngine
         public static bool GetKeyDown(KeyCode key) => Down.Contains(key);
     }
 
-    public enum CursorLockMode { None, Locked, Confined }
+    public enum CursorLockMode { None, Locked }
 
     public static class Cursor
     {
