@@ -224,7 +224,7 @@ public class MiniMapTests
         RectTransform pin = PinAt(40f, 40f);
         Image copy = pin.GetComponentsInChildren<Image>(true)[0];
         Assert.Same(source.sprite, copy.sprite);
-        Assert.NotEqual(source.Pointer, copy.Pointer);
+        Assert.NotSame(source, copy);
         Assert.Equal(-45f, pin.GetChild(0).localEulerAngles.z);
 
         source.color = new Color(1f, 0f, 0f);
