@@ -1,9 +1,7 @@
 using Il2CppScheduleOne;
 using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.Map;
-using Il2CppScheduleOne.NPCs;
 using Il2CppScheduleOne.UI.Phone.Map;
-using MelonLoader;
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Reflection;
 using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using Il2CppScheduleOne;
@@ -13,7 +12,6 @@ using Il2CppScheduleOne.PlayerScripts;
 using Il2CppScheduleOne.Quests;
 using Il2CppScheduleOne.UI;
 using Il2CppTMPro;
-using MelonLoader;
 using MelonLoader.Utils;
 using UnityEngine;
 using UnityEngine.UI;
