@@ -252,7 +252,7 @@ namespace LanneVik
             HashSet<IntPtr> withNpc = new HashSet<IntPtr>();
 
             Il2CppSystem.Collections.Generic.List<Customer> unlocked = Customer.UnlockedCustomers;
-            int customers = 0, dealers = 0, onMap = 0, dangers = 0;
+            int customers = 0, dealers = 0, onMap = 0, missions = 0;
             if (unlocked != null)
             {
                 for (int i = 0; i < unlocked.Count; i++)
@@ -321,7 +321,7 @@ namespace LanneVik
                 // waiting for the sweep.
                 if (!SyncIcon(p)) { Remove(poi.Pointer); continue; }
                 onMap++;
-                if (p.Clamp) dangers++;
+                if (p.Clamp) missions++;
             }
 
             // Whoever is not on the map any more goes too.
@@ -329,7 +329,7 @@ namespace LanneVik
             foreach (KeyValuePair<IntPtr, Pin> kv in _pins) if (!kv.Value.Seen) gone.Add(kv.Key);
             foreach (IntPtr k in gone) Remove(k);
 
-            string line = customers + " customers, " + dealers + " dealers, " + onMap + " map markers (" + dangers + " missions/deals)";
+            string line = customers + " customers, " + dealers + " dealers, " + onMap + " map markers (" + missions + " missions/deals)";
             // Logged only when the counts change, and at most once a minute. A change inside the
             // minute is still logged later, because _lastCounts is only updated when a line is
             // written.
@@ -483,12 +483,12 @@ namespace LanneVik
 
             if (_cal != null)
             {
-                float pixPerMeter = (_cal.X1 - _cal.X0) * scale;
-                float zPixPerMeter = (_cal.Z1 - _cal.Z0) * scale;
-                _mapRt.sizeDelta = new Vector2(Mathf.Abs(pixPerMeter), Mathf.Abs(zPixPerMeter));
+                float pictureWidth = (_cal.X1 - _cal.X0) * scale;
+                float pictureHeight = (_cal.Z1 - _cal.Z0) * scale;
+                _mapRt.sizeDelta = new Vector2(Mathf.Abs(pictureWidth), Mathf.Abs(pictureHeight));
                 // A negative span means the picture runs the other way from the world axis. The
                 // size is kept positive and the flip goes into the scale instead.
-                _mapRt.localScale = new Vector3(Mathf.Sign(pixPerMeter), Mathf.Sign(zPixPerMeter), 1f);
+                _mapRt.localScale = new Vector3(Mathf.Sign(pictureWidth), Mathf.Sign(pictureHeight), 1f);
                 // Puts the picture's centre at its offset from the player, so the player always
                 // sits in the middle. With X0 = -500, X1 = 500, player x = 100 and scale 2, the
                 // picture is 2000 px wide and shifted 200 px left.
