@@ -184,7 +184,7 @@ namespace LanneVik
             _frame = NewRect("Frame", _root.transform);
             AddImage(Fill(NewRect("Back", _frame)), null, new Color(0.03f, 0.04f, 0.06f, 0.88f));
             _view = Fill(NewRect("View", _frame));
-            (_view.gameObject).AddComponent<RectMask2D>();
+            _view.gameObject.AddComponent<RectMask2D>();
 
             _mapLayer = Center(NewRect("MapLayer", _view), Vector2.zero);   // turned with the player, like a satnav
             _mapRt = Center(NewRect("Picture", _mapLayer), Vector2.zero);   // the map picture+position
