@@ -1,6 +1,6 @@
 // Stand-in for the Unity engine (UnityEngine): objects, game objects, components and transforms that compute
 // what the mod reads back (rects from anchors, points through the parents, deep copies), and plain value types.
-// There is no renderer and no GPU: textures keep their pixels, a screenshot is only recorded as asked for.
+// There is no renderer and no GPU: textures keep only their size, a screenshot is only recorded as asked for.
 using System.Collections.Generic;
 using Il2CppInterop.Runtime.InteropTypes;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
@@ -273,11 +273,9 @@ namespace UnityEngine
 
     public class Texture2D : Texture
     {
-        private Color32[] _pixels;
-
         public Texture2D(int width, int height) { this.width = width; this.height = height; }
 
-        public void SetPixels32(Color32[] colors) => _pixels = colors;
+        public void SetPixels32(Color32[] colors) { } // nothing reads the pixels back
         public void Apply() { } // no GPU to send the pixels to
     }
 
